@@ -138,7 +138,8 @@ internal static class Launcher
             {
                 MessageBox.Show(ex.Message, "예시상점 경매 업무 자동화", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 // Startup failed, so a server that did start is killed rather than left running
-                // without a tray icon.
+                // without a tray icon, and a tray icon already shown is taken down.
+                if (tray != null) tray.Visible = false;
                 try { if (worker != null && !worker.HasExited) worker.Kill(); } catch { }
             }
         }
