@@ -32,14 +32,14 @@ internal static class Launcher
     {
         try
         {
-            var get = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:4319/");
+            var get = WebRequest.Create("http://127.0.0.1:4319/");
             get.Timeout = 3000;
             string html; using (var a = get.GetResponse()) using (var r = new StreamReader(a.GetResponseStream())) html = r.ReadToEnd();
             // The shutdown endpoint requires the CSRF token embedded in the served page, so the
             // page is fetched first; if no match is found the token is empty and the POST is
             // expected to fail.
             string token = Regex.Match(html, "name=\"csrf\" content=\"([a-f0-9]+)\"").Groups[1].Value;
-            var post = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:4319/api/shutdown");
+            var post = WebRequest.Create("http://127.0.0.1:4319/api/shutdown");
             post.Method = "POST"; post.ContentType = "application/json";
             post.Headers["x-auction-csrf"] = token; post.Timeout = 10000;
             var b = Encoding.UTF8.GetBytes("{}");
@@ -96,7 +96,7 @@ internal static class Launcher
                     if (worker.HasExited) throw new Exception("프로그램을 시작하지 못했습니다. 4319 포트를 사용하는 프로그램이 있는지 확인하세요.");
                     try
                     {
-                        var h = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:4319/health");
+                        var h = WebRequest.Create("http://127.0.0.1:4319/health");
                         h.Timeout = 500;
                         // Only a body containing this marker counts, so another service answering
                         // on the same port is not mistaken for the server.
