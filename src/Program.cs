@@ -34,7 +34,7 @@ internal static class Launcher
         {
             var get = WebRequest.Create("http://127.0.0.1:4319/");
             get.Timeout = 3000;
-            string html; using (var a = get.GetResponse()) using (var r = new StreamReader(a.GetResponseStream())) html = r.ReadToEnd();
+            string html; using (var response = get.GetResponse()) using (var r = new StreamReader(response.GetResponseStream())) html = r.ReadToEnd();
             // The shutdown endpoint requires the CSRF token embedded in the served page, so the
             // page is fetched first; if no match is found the token is empty and the POST is
             // expected to fail.
@@ -100,7 +100,7 @@ internal static class Launcher
                         h.Timeout = 500;
                         // Only a body containing this marker counts, so another service answering
                         // on the same port is not mistaken for the server.
-                        using (var a = h.GetResponse()) using (var r = new StreamReader(a.GetResponseStream()))
+                        using (var response = h.GetResponse()) using (var r = new StreamReader(response.GetResponseStream()))
                             if (r.ReadToEnd().Contains("auction-automation")) { ready = true; break; }
                     }
                     catch { }
